@@ -83,12 +83,12 @@ namespace KeyStroke.Core
         }
 
         /// <summary>
-        /// Test samples are the last _nbVectors - _nbEnrollVectors slots, e.g. 15 vectors with 5
-        /// enroll start at index 10.
+        /// Test samples are the last _nbTestVectors slots, after the enroll ones, e.g. 15 vectors
+        /// with 10 test start at index 5.
         /// </summary>
         int GetFirstTestVectorPosition()
         {
-            int n = _nbVectors - _nbEnrollVectors;
+            int n = _nbVectors - _nbTestVectors;
             return n;
         }
 
@@ -227,7 +227,10 @@ namespace KeyStroke.Core
                 _usersIndex[id.Key] = index;
 
                 if (userId != -1 && userId != id.Key)
+                {
+                    index++;
                     continue;
+                }
 
                 var dataSet = _database.GetVectorsFromUser(id.Key, _nbVectors);
 
@@ -642,10 +645,7 @@ namespace KeyStroke.Core
                         for (int l = t; l < _nbVectors; ++l)
                         {
                             totalVectors++;
-                            // The column index can exceed the matrix's _usersCount columns
-                            // whenever test samples exist, in which case the access throws
-                            // IndexOutOfRangeException.
-                            if (_matrix[i * _nbVectors + j, k * _nbVectors + l].Equals(threshold))
+                            if (_matrix[i * _nbVectors + j, k].Equals(threshold))
                                 numVectors++;
                         }
 

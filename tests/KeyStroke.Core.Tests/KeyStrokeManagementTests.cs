@@ -44,6 +44,7 @@ namespace KeyStroke.Core.Tests
 
             var one = new KeyStrokeManagement(db.GetUsers(6));
             Assert.Contains("Nb vectors : 5", one.ComputeData(ids[1]));
+            Assert.Equal(ids[1], one.Identify(new Vector(Shapes[0](0))));
 
             var robust = new KeyStrokeManagement(db.GetUsers(6));
             Assert.Contains("10 Generated  vectors", robust.ComputeData(true, -1));
@@ -80,6 +81,8 @@ namespace KeyStroke.Core.Tests
 
             Assert.Equal(new[] { 1.0, 0.0, 1.0, 0.0 }, new[] { management.GetFar(max), management.GetFrr(max), management.GetFar(max, 0), management.GetFrr(max, 0) });
             Assert.Equal(new[] { 0.0, 1.0, 0.0, 1.0 }, new[] { management.GetFar(-1), management.GetFrr(-1), management.GetFar(-1, 0), management.GetFrr(-1, 0) });
+            foreach (double threshold in management.GetTresholdValues())
+                Assert.Equal(0, management.GetFrr(threshold, 0) * 3 % 1, 6);
 
             double eer;
             List<KeyValuePair<double, double>> far, frr, roc, xy;
@@ -102,6 +105,7 @@ namespace KeyStroke.Core.Tests
             Assert.Equal(values.Distinct(), values);
             Assert.Equal(values.Min(), management.GetTresholdMinValue());
             Assert.Equal(values.Max(), management.GetTresholdMaxValue());
+            Assert.Equal(1, values.Sum(management.GetFrequencyThreshold), 6);
 
             List<KeyValuePair<double, double>> inter = management.GetInterDistribution(4);
             List<KeyValuePair<double, double>> intra = management.GetIntraDistribution(4);
