@@ -57,7 +57,7 @@ namespace KeyStroke.Core.Tests
             Assert.Equal("A 0\r\nB 120\r\nC 215\r\n|A 80\r\nB 190\r\nC 280\r\n", TestDb.Scalar(Raw));
             Assert.Equal(0L, TestDb.Scalar("SELECT keyboard_number FROM keystroke_typing WHERE id = 1"));
 
-            TestDb.Execute("UPDATE keystroke_datas SET rawPress = 'kept' WHERE id = 1");
+            TestDb.Scalar("UPDATE keystroke_datas SET rawPress = 'kept' WHERE id = 1");
             db.Upgrade();
             Assert.StartsWith("kept|", (string)TestDb.Scalar(Raw));
             Assert.Equal(12L, TestDb.Scalar("SELECT count(*) FROM pragma_table_info('keystroke_datas')"));

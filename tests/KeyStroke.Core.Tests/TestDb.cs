@@ -23,17 +23,6 @@ namespace KeyStroke.Core.Tests
             return db;
         }
 
-        public static void Execute(string sql)
-        {
-            using (var connection = new SQLiteConnection("Data Source=keystroke.db"))
-            using (SQLiteCommand command = connection.CreateCommand())
-            {
-                connection.Open();
-                command.CommandText = sql;
-                command.ExecuteNonQuery();
-            }
-        }
-
         public static object Scalar(string sql)
         {
             using (var connection = new SQLiteConnection("Data Source=keystroke.db"))
@@ -61,7 +50,7 @@ namespace KeyStroke.Core.Tests
             string directory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(directory);
             Directory.SetCurrentDirectory(directory);
-            Execute("CREATE TABLE users (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT UNIQUE NOT NULL, activated BOOLEAN NOT NULL default 1, date TIMESTAMP NOT NULL default CURRENT_TIMESTAMP);"
+            Scalar("CREATE TABLE users (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT UNIQUE NOT NULL, activated BOOLEAN NOT NULL default 1, date TIMESTAMP NOT NULL default CURRENT_TIMESTAMP);"
                 + "CREATE TABLE keystroke_datas (id INTEGER PRIMARY KEY AUTOINCREMENT, ppTime TEXT NOT NULL, rrTime TEXT NOT NULL, prTime TEXT NOT NULL, rpTime TEXT NOT NULL, vector TEXT NOT NULL, password TEXT NOT NULL, user_id INTEGER NOT NULL, date TIMESTAMP NOT NULL default CURRENT_TIMESTAMP, time_to_type INTEGER DEFAULT NULL);"
                 + "CREATE TABLE keystroke_typing (id INTEGER PRIMARY KEY AUTOINCREMENT, date TIMESTAMP NOT NULL default CURRENT_TIMESTAMP, success BOOLEAN NOT NULL default 0, keystroke_datas_id INTEGER NULL default NULL, user_id INTEGER NULL default NULL, password TEXT NOT NULL default 'sample passphrase');"
                 + "INSERT INTO users (name) VALUES ('old');"
