@@ -279,10 +279,10 @@ namespace KeyStroke.Core
         {
             SQLiteCommand command = _connection.CreateCommand();
             // ExecuteScalar takes the first row, which after the ascending sort is the smallest
-            // per-user count. If there are no rows, the result is null and the cast throws.
+            // per-user count. If there are no rows, the result is null and 0 is returned.
             command.CommandText = "SELECT count(keystroke_datas.id) AS 'nb' FROM keystroke_datas INNER JOIN users ON users.id=keystroke_datas.user_id WHERE users.activated=1 AND keystroke_datas.password = @password GROUP BY user_id ORDER BY nb ASC ";
             command.Parameters.Add(new SQLiteParameter("@password", Password));
-            return (int)(long)command.ExecuteScalar();
+            return (int)((long?)command.ExecuteScalar() ?? 0);
         }
 
         public int GetMinimumNumberOfKeystrokes(int ultraMini)
@@ -311,11 +311,13 @@ namespace KeyStroke.Core
             // The passphrases are ordered from most typed to least typed, going by the typing
             // rows.
             command.CommandText = "SELECT password FROM keystroke_typing GROUP BY password ORDER BY count(password) DESC";
-            SQLiteDataReader reader = command.ExecuteReader();
             ArrayList list = new ArrayList();
-            while (reader.Read())
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                list.Add(reader["password"]);
+                while (reader.Read())
+                {
+                    list.Add(reader["password"]);
+                }
             }
             return list;
         }

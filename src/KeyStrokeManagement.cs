@@ -16,6 +16,10 @@ namespace KeyStroke.Core
         /// slots are filled with generated samples.
         /// </summary>
         private readonly int _keepVectorsCount;
+        /// <summary>
+        /// Enroll count given at construction, taken back by a normal run after a robustness run.
+        /// </summary>
+        private readonly int _enrollVectorsCount;
         private readonly Dictionary<long, string> _users;
         private readonly DataBase _database;
         private int _alterationPower;
@@ -53,6 +57,7 @@ namespace KeyStroke.Core
             _database = DataBase.Instance;
             _users = users;
             _nbEnrollVectors = enroll;
+            _enrollVectorsCount = enroll;
             _keepVectorsCount = 10;
             _alterationPower = 100;
         }
@@ -66,6 +71,7 @@ namespace KeyStroke.Core
             _database = DataBase.Instance;
             _users = users;
             _nbEnrollVectors = 5;
+            _enrollVectorsCount = 5;
             _keepVectorsCount = 5;
             _alterationPower = 100;
         }
@@ -152,6 +158,8 @@ namespace KeyStroke.Core
             }
             else
             {
+                _nbEnrollVectors = _enrollVectorsCount;
+
                 //We need to uses the minimum possible !
                 _nbVectors = userId == -1 ? _database.GetMinimumNumberOfKeystrokes(_nbEnrollVectors) : _nbEnrollVectors;
 
@@ -237,9 +245,10 @@ namespace KeyStroke.Core
                 if (dataSet.Count == 0)
                     throw new Exception("ERROR: there is no valid vector in database !");
 
-                // When all users are loaded, a user with too few samples keeps an index but gets
-                // no mean, so they never score below double.MaxValue.
-                if (!testRobustness && dataSet.Count < _nbVectors)
+                // When all users are loaded, a user with too few samples (fewer than are read in
+                // robustness mode) keeps an index but gets no mean, so they never score below
+                // double.MaxValue and the statistics leave them out.
+                if (dataSet.Count < (testRobustness ? _keepVectorsCount : _nbVectors))
                 {
                     //If it's not a user selection, just ignore the user
                     if (userId != -1)
@@ -447,9 +456,9 @@ namespace KeyStroke.Core
             int numFAR = 0;
             int totalFAR = 0;
             for (int i = 0; i < _usersCount; ++i)
-                if (user == -1 || user == i)
+                if ((user == -1 || user == i) && _meansVectors[i] != null)
                     for (int j = 0; j < _usersCount; ++j)
-                        if (j != i)
+                        if (j != i && _meansVectors[j] != null)
                             for (int k = t; k < _nbVectors; ++k)
                             {
                                 totalFAR++;
@@ -489,7 +498,7 @@ namespace KeyStroke.Core
             // Counts genuine attempts: user i's own test samples rejected when their distance
             // exceeds the threshold.
             for (int i = 0; i < _usersCount; ++i)
-                if (user == -1 || i == user)
+                if ((user == -1 || i == user) && _meansVectors[i] != null)
                     for (int j = 0; j < _usersCount; ++j)
                         if (j == i)
                             for (int k = t; k < _nbVectors; ++k)
@@ -569,7 +578,8 @@ namespace KeyStroke.Core
                 for (int j = thisMatrix.GetLowerBound(1); j <= b; ++j)
                 {
                     val = thisMatrix[i, j];
-                    if (maxVal < val)
+                    // Cells of skipped users hold double.MaxValue and are not scores.
+                    if (maxVal < val && val < double.MaxValue)
                         maxVal = val;
                 }
 
@@ -591,7 +601,7 @@ namespace KeyStroke.Core
             for (int i = 0; i < _usersCount; ++i)
                 for (int j = 0; j < _usersCount; ++j)
                     for (int k = t; k < _nbVectors; ++k)
-                        if (j == i)
+                        if (j == i && _meansVectors[i] != null)
                         {
                             totalFRR++;
                             // Bucket is half-open [ba, bb), so a value on a boundary counts only
@@ -616,7 +626,7 @@ namespace KeyStroke.Core
             int totalFAR = 0;
             for (int i = 0; i < _usersCount; ++i)
                 for (int j = 0; j < _usersCount; ++j)
-                    if (j != i)
+                    if (j != i && _meansVectors[i] != null && _meansVectors[j] != null)
                         for (int k = t; k < _nbVectors; ++k)
                         {
                             totalFAR++;
@@ -664,15 +674,15 @@ namespace KeyStroke.Core
 
             // Bucket width is (max - min) / elementCount, e.g. min 0, max 10 and 5 elements give a
             // width of 2.
-            double tlast = minTresValue + (maxTresValue - minTresValue) / elementCount;
+            double tlast = minTresValue;
 
             List<KeyValuePair<double, double>> su = new List<KeyValuePair<double, double>>();
 
             for (int i = 0; i < elementCount; ++i)
             {
-                // On the first pass t equals min while tlast is min plus one width, so the first
-                // bucket is empty and its frequency is 0.
-                double t = minTresValue + i * (maxTresValue - minTresValue) / elementCount;
+                // Each bucket runs from tlast up to t and is keyed by tlast; the last one reaches
+                // past max so that max itself is counted.
+                double t = i + 1 < elementCount ? minTresValue + (i + 1) * (maxTresValue - minTresValue) / elementCount : double.MaxValue;
                 double f = GetFrequencyTresholdInterclass(tlast, t);
                 su.Add(new KeyValuePair<double, double>(tlast, f));
                 tlast = t;
@@ -694,11 +704,11 @@ namespace KeyStroke.Core
             List<KeyValuePair<double, double>> du = new List<KeyValuePair<double, double>>();
 
             // Same bucket layout as GetInterDistribution so both curves can be drawn on one axis.
-            double tlast = minTresValue + (maxTresValue - minTresValue) / elementCount;
+            double tlast = minTresValue;
 
             for (int i = 0; i < elementCount; ++i)
             {
-                double t = minTresValue + i * (maxTresValue - minTresValue) / elementCount;
+                double t = i + 1 < elementCount ? minTresValue + (i + 1) * (maxTresValue - minTresValue) / elementCount : double.MaxValue;
                 double f = GetFrequencyTresholdIntraclass(tlast, t);
                 du.Add(new KeyValuePair<double, double>(tlast, f));
                 tlast = t;

@@ -28,6 +28,7 @@ namespace KeyStroke.Core.Tests
         public void ReadsUsersVectorsCountsAndPassphrases()
         {
             DataBase db = TestDb.Use("read");
+            Assert.Equal(0, db.GetMinimumNumberOfKeystrokes());
             long often = TestDb.AddSamples(db, "read often", 1, i => "1 2");
             Thread.Sleep(1100);
             TestDb.AddSamples(db, "read often", 1, i => "3 4");

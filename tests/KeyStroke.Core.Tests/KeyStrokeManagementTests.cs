@@ -24,10 +24,14 @@ namespace KeyStroke.Core.Tests
             return Shapes.Select((shape, u) => TestDb.AddSamples(db, passphrase + u, count, shape)).ToArray();
         }
 
+        /// <summary>
+        /// Runs on the three users and a fourth with too few samples, whom the run skips.
+        /// </summary>
         private static KeyStrokeManagement Computed(string passphrase, int count)
         {
             AddUsers(passphrase, count);
-            var management = new KeyStrokeManagement(DataBase.Instance.GetUsers(count));
+            TestDb.AddSamples(DataBase.Instance, passphrase + " short", 3, Shapes[0]);
+            var management = new KeyStrokeManagement(DataBase.Instance.GetUsers(1));
             management.ComputeData();
             return management;
         }
@@ -46,7 +50,8 @@ namespace KeyStroke.Core.Tests
             Assert.Contains("Nb vectors : 5", one.ComputeData(ids[1]));
             Assert.Equal(ids[1], one.Identify(new Vector(Shapes[0](0))));
 
-            var robust = new KeyStrokeManagement(db.GetUsers(6));
+            TestDb.AddSamples(db, "profiles short", 3, Shapes[0]);
+            var robust = new KeyStrokeManagement(db.GetUsers(1));
             Assert.Contains("10 Generated  vectors", robust.ComputeData(true, -1));
             Assert.Equal(30, robust.GeneratedVectors.Count);
         }
@@ -78,6 +83,7 @@ namespace KeyStroke.Core.Tests
         {
             KeyStrokeManagement management = Computed("rates", 8);
             double max = management.GetTresholdMaxValue();
+            Assert.True(max < double.MaxValue);
 
             Assert.Equal(new[] { 1.0, 0.0, 1.0, 0.0 }, new[] { management.GetFar(max), management.GetFrr(max), management.GetFar(max, 0), management.GetFrr(max, 0) });
             Assert.Equal(new[] { 0.0, 1.0, 0.0, 1.0 }, new[] { management.GetFar(-1), management.GetFrr(-1), management.GetFar(-1, 0), management.GetFrr(-1, 0) });
@@ -104,13 +110,14 @@ namespace KeyStroke.Core.Tests
 
             Assert.Equal(values.Distinct(), values);
             Assert.Equal(values.Min(), management.GetTresholdMinValue());
-            Assert.Equal(values.Max(), management.GetTresholdMaxValue());
+            Assert.Equal(values.Where(v => v < double.MaxValue).Max(), management.GetTresholdMaxValue());
             Assert.Equal(1, values.Sum(management.GetFrequencyThreshold), 6);
 
             List<KeyValuePair<double, double>> inter = management.GetInterDistribution(4);
             List<KeyValuePair<double, double>> intra = management.GetIntraDistribution(4);
-            Assert.Equal(4, inter.Count);
-            Assert.Equal(0, intra[0].Value);
+            Assert.Equal(new[] { 4, 4 }, new[] { inter.Count, intra.Count });
+            Assert.Equal(new[] { values.Min(), values.Min() }, new[] { inter[0].Key, intra[0].Key });
+            Assert.Equal(1, inter.Sum(p => p.Value), 6);
             Assert.Equal(1, intra.Sum(p => p.Value), 6);
         }
     }
