@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 
@@ -29,7 +30,7 @@ namespace KeyStroke.Core
         private int _usersCount;
         private int _nbVectors;
         private Vector[] _stdVectors;
-        private System.Collections.Hashtable _usersIndex;
+        private Hashtable _usersIndex;
         /// <summary>
         /// Rows are samples (row = sampleOwner * _nbVectors + sampleIndex), columns are the user
         /// whose mean is compared; each cell is a distance, lower meaning closer.
@@ -190,7 +191,7 @@ namespace KeyStroke.Core
             _matrix = new double[_usersCount * _nbVectors, _usersCount];
             _meansVectors = new Vector[_usersCount];
             _stdVectors = new Vector[_usersCount];
-            _usersIndex = new System.Collections.Hashtable();
+            _usersIndex = new Hashtable();
 
             ReadVectors(testRobustness, userId);
 

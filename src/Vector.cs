@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using KeyStroke.Core.Linq;
 
@@ -12,7 +13,7 @@ namespace KeyStroke.Core
     {
         private static readonly Random RandomNumber = new Random();
         public readonly int Size;
-        private readonly System.Collections.Generic.List<double> _data;
+        private readonly List<double> _data;
 
         public Vector(String values)
         {
@@ -22,11 +23,11 @@ namespace KeyStroke.Core
 
         public Vector(Vector v)
         {
-            _data = new System.Collections.Generic.List<double>(v.Data);
+            _data = new List<double>(v.Data);
             Size = _data.Count;
         }
 
-        public System.Collections.Generic.List<double> Data
+        public List<double> Data
         {
             get { return _data; }
         }
