@@ -176,8 +176,7 @@ namespace KeyStroke.Core
                 command.ExecuteNonQuery();
                 command = this._connection.CreateCommand();
                 command.CommandText = "SELECT last_insert_rowid() FROM users";
-                object obj2 = command.ExecuteScalar();
-                return (long)obj2;
+                return (long)command.ExecuteScalar();
             }
 
             command = _connection.CreateCommand();
@@ -295,8 +294,7 @@ namespace KeyStroke.Core
             command.Parameters.Add(new SQLiteParameter("@ultraMini", ultraMini));
             try
             {
-                long num = (long)command.ExecuteScalar();
-                return (int)num;
+                return (int)(long)command.ExecuteScalar();
             }
             catch (Exception)
             {

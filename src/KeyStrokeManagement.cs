@@ -95,8 +95,7 @@ namespace KeyStroke.Core
         /// </summary>
         int GetFirstTestVectorPosition()
         {
-            int n = _nbVectors - _nbTestVectors;
-            return n;
+            return _nbVectors - _nbTestVectors;
         }
 
         /// <summary>
@@ -352,9 +351,7 @@ namespace KeyStroke.Core
             if (data == null || _meansVectors[u] == null)
                 return double.MaxValue;
 
-            var m = _meansVectors[u];
-
-            return Vector.Distance(data, m);
+            return Vector.Distance(data, _meansVectors[u]);
         }
 
          
@@ -370,9 +367,7 @@ namespace KeyStroke.Core
             if (_normalization)
                 datas.Normalize();
 
-            var score = GetScore(GetIndexForUser(userId), datas);
-
-            return score;
+            return GetScore(GetIndexForUser(userId), datas);
         }
 
 
@@ -469,7 +464,7 @@ namespace KeyStroke.Core
 
             // When nothing is counted (a single user, or no test samples) this is 0/0 and returns
             // NaN.
-            return (double)numFAR / (double)totalFAR;
+            return (double)numFAR / totalFAR;
         }
 
 
@@ -510,7 +505,7 @@ namespace KeyStroke.Core
                             }
 
             // NaN when there are no test samples, e.g. when _nbVectors equals _nbEnrollVectors.
-            return (double)numFRR / (double)totalFRR;
+            return (double)numFRR / totalFRR;
         }
 
         /// <summary>
@@ -521,20 +516,13 @@ namespace KeyStroke.Core
         {
             List<double> values = new List<double>();
 
-            double val;
-            double[,] thisMatrix = _matrix;
-            int a = thisMatrix.GetUpperBound(0);
-            int b = thisMatrix.GetUpperBound(1);
-
-            for (int i = thisMatrix.GetLowerBound(0); i <= a; ++i)
-                for (int j = thisMatrix.GetLowerBound(1); j <= b; ++j)
-                {
-                    val = thisMatrix[i, j];
-                    // The Contains check makes this quadratic in the number of cells; exact
-                    // duplicate distances are listed once.
-                    if (!values.Contains(val))
-                        values.Add(val);
-                }
+            foreach (double val in _matrix)
+            {
+                // The Contains check makes this quadratic in the number of cells; exact
+                // duplicate distances are listed once.
+                if (!values.Contains(val))
+                    values.Add(val);
+            }
             return values;
         }
 
@@ -544,20 +532,13 @@ namespace KeyStroke.Core
         /// <returns></returns>
         public double GetTresholdMinValue()
         {
-            double val;
             double minVal = Double.MaxValue;
 
-            double[,] thisMatrix = _matrix;
-            int a = thisMatrix.GetUpperBound(0);
-            int b = thisMatrix.GetUpperBound(1);
-
-            for (int i = thisMatrix.GetLowerBound(0); i <= a; ++i)
-                for (int j = thisMatrix.GetLowerBound(1); j <= b; ++j)
-                {
-                    val = thisMatrix[i, j];
-                    if (minVal > val)
-                        minVal = val;
-                }
+            foreach (double val in _matrix)
+            {
+                if (minVal > val)
+                    minVal = val;
+            }
 
             return minVal;
         }
@@ -568,21 +549,14 @@ namespace KeyStroke.Core
         /// <returns></returns>
         public double GetTresholdMaxValue()
         {
-            double val;
             double maxVal = Double.MinValue;
 
-            double[,] thisMatrix = _matrix;
-            int a = thisMatrix.GetUpperBound(0);
-            int b = thisMatrix.GetUpperBound(1);
-
-            for (int i = thisMatrix.GetLowerBound(0); i <= a; ++i)
-                for (int j = thisMatrix.GetLowerBound(1); j <= b; ++j)
-                {
-                    val = thisMatrix[i, j];
-                    // Cells of skipped users hold double.MaxValue and are not scores.
-                    if (maxVal < val && val < double.MaxValue)
-                        maxVal = val;
-                }
+            foreach (double val in _matrix)
+            {
+                // Cells of skipped users hold double.MaxValue and are not scores.
+                if (maxVal < val && val < double.MaxValue)
+                    maxVal = val;
+            }
 
             return maxVal;
         }
@@ -611,7 +585,7 @@ namespace KeyStroke.Core
                                 numFRR++;
                         }
 
-            return (double)numFRR / (double)totalFRR;
+            return (double)numFRR / totalFRR;
         }
 
         /// <summary>
@@ -635,7 +609,7 @@ namespace KeyStroke.Core
                                 numFAR++;
                         }
 
-            return (double)numFAR / (double)totalFAR;
+            return (double)numFAR / totalFAR;
         }
 
         /// <summary>
@@ -660,7 +634,7 @@ namespace KeyStroke.Core
                                 numVectors++;
                         }
 
-            return (double)numVectors / (double)totalVectors;
+            return (double)numVectors / totalVectors;
         }
 
         /// <summary>
