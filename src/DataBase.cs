@@ -66,7 +66,7 @@ namespace KeyStroke.Core
         public void Upgrade()
         {
             List<string> columnNames = GetColumnNamesOfTable("keystroke_datas");
-            List<string> columnNames2 = GetColumnNamesOfTable("keystroke_typing");
+            List<string> typingColumnNames = GetColumnNamesOfTable("keystroke_typing");
 
             bool updatedRawPressAndRelease = false;
 
@@ -99,14 +99,14 @@ namespace KeyStroke.Core
                 this.UpgradeRawPressAndRelease();
             }
 
-            if (columnNames2.FirstOrDefault(n => n == "keyboard_number") == null)
+            if (typingColumnNames.FirstOrDefault(n => n == "keyboard_number") == null)
             {
-                using (SQLiteCommand command2 = _connection.CreateCommand())
+                using (SQLiteCommand command = _connection.CreateCommand())
                 {
                     // The NOT NULL default of 0 gives existing typing rows keyboard 0, so the
                     // ALTER succeeds on a table that already holds data.
-                    command2.CommandText = "ALTER TABLE keystroke_typing ADD COLUMN keyboard_number INTEGER NOT NULL default 0";
-                    command2.ExecuteNonQuery();
+                    command.CommandText = "ALTER TABLE keystroke_typing ADD COLUMN keyboard_number INTEGER NOT NULL default 0";
+                    command.ExecuteNonQuery();
                 }
             }
         }

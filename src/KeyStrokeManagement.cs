@@ -142,7 +142,7 @@ namespace KeyStroke.Core
         /// <returns></returns>
         public string ComputeData(bool testRobustness, long userId)
         {
-            var sw = new StringBuilder();
+            var report = new StringBuilder();
 
             _usersCount = _users.Count;
             if (_usersCount <= 0)
@@ -172,16 +172,16 @@ namespace KeyStroke.Core
                     return "They are not enough enroll vectors !\r\n";
             }
 
-            sw.Append("Nb users : " + _usersCount + "\r\n\r\n");
-            sw.Append("For each users :\r\n");
-            sw.Append("  Nb vectors : " + _nbVectors + "\r\n");
-            sw.Append("  Nb enrol vectors : " + _nbEnrollVectors + "\r\n");
-            sw.Append("  Nb test vectors : " + _nbTestVectors + "\r\n");
+            report.Append("Nb users : " + _usersCount + "\r\n\r\n");
+            report.Append("For each users :\r\n");
+            report.Append("  Nb vectors : " + _nbVectors + "\r\n");
+            report.Append("  Nb enrol vectors : " + _nbEnrollVectors + "\r\n");
+            report.Append("  Nb test vectors : " + _nbTestVectors + "\r\n");
 
             if (testRobustness)
             {
-                sw.Append("\r\n" + _keepVectorsCount + " Read vectors \r\n");
-                sw.Append(_nbVectors - _keepVectorsCount + " Generated  vectors \r\n");
+                report.Append("\r\n" + _keepVectorsCount + " Read vectors \r\n");
+                report.Append(_nbVectors - _keepVectorsCount + " Generated  vectors \r\n");
             }
 
             // All buffers are reallocated on every call, so earlier scores and profiles are
@@ -199,7 +199,7 @@ namespace KeyStroke.Core
             if (userId == -1)
                 ComputeMatrix();
 
-            return sw.ToString();
+            return report.ToString();
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace KeyStroke.Core
                 datas.Normalize();
 
             // If every score is double.MaxValue the first user is returned by default.
-            int id = 0;
+            int position = 0;
 
             var distance = double.MaxValue;
 
@@ -391,7 +391,7 @@ namespace KeyStroke.Core
                 var dist = GetScore(i, datas);
                 if (dist < distance)
                 {
-                    id = i;
+                    position = i;
                     distance = dist;
                 }
             }
@@ -401,10 +401,10 @@ namespace KeyStroke.Core
             long realId = 0;
             // Maps the winning position back to an id by walking _users in the same order
             // ReadVectors used to assign indices.
-            foreach (var id2 in _users)
-                if (index == id)
+            foreach (var user in _users)
+                if (index == position)
                 {
-                    realId = id2.Key;
+                    realId = user.Key;
                     break;
                 }
                 else
@@ -651,7 +651,7 @@ namespace KeyStroke.Core
             // width of 2.
             double tlast = minTresValue;
 
-            List<KeyValuePair<double, double>> su = new List<KeyValuePair<double, double>>();
+            List<KeyValuePair<double, double>> distribution = new List<KeyValuePair<double, double>>();
 
             for (int i = 0; i < elementCount; ++i)
             {
@@ -659,11 +659,11 @@ namespace KeyStroke.Core
                 // past max so that max itself is counted.
                 double t = i + 1 < elementCount ? minTresValue + (i + 1) * (maxTresValue - minTresValue) / elementCount : double.MaxValue;
                 double f = GetFrequencyTresholdInterclass(tlast, t);
-                su.Add(new KeyValuePair<double, double>(tlast, f));
+                distribution.Add(new KeyValuePair<double, double>(tlast, f));
                 tlast = t;
             }
 
-            return su;
+            return distribution;
         }
 
         /// <summary>
@@ -676,7 +676,7 @@ namespace KeyStroke.Core
             double minTresValue = GetTresholdMinValue();
             double maxTresValue = GetTresholdMaxValue();
 
-            List<KeyValuePair<double, double>> du = new List<KeyValuePair<double, double>>();
+            List<KeyValuePair<double, double>> distribution = new List<KeyValuePair<double, double>>();
 
             // Same bucket layout as GetInterDistribution so both curves can be drawn on one axis.
             double tlast = minTresValue;
@@ -685,11 +685,11 @@ namespace KeyStroke.Core
             {
                 double t = i + 1 < elementCount ? minTresValue + (i + 1) * (maxTresValue - minTresValue) / elementCount : double.MaxValue;
                 double f = GetFrequencyTresholdIntraclass(tlast, t);
-                du.Add(new KeyValuePair<double, double>(tlast, f));
+                distribution.Add(new KeyValuePair<double, double>(tlast, f));
                 tlast = t;
             }
 
-            return du;
+            return distribution;
         }
 
         /// <summary>
