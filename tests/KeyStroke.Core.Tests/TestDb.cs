@@ -1,7 +1,6 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
-using KeyStroke.Core;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
